@@ -842,13 +842,12 @@ namespace NumSharp.Build.Analyzer
 
         private static SyntaxNode MemberDeclarationOf(SyntaxNode node)
         {
-            // Climbs to the nearest member, local function, type or compilation unit. If none is
-            // found, the node itself is returned.
+            // Climbs to the nearest member, type or compilation unit, past any local function so
+            // that its captures are seen. If none is found, the node itself is returned.
             for (SyntaxNode? current = node; current is not null; current = current.Parent)
             {
                 if (current is BasePropertyDeclarationSyntax ||
                     current is BaseMethodDeclarationSyntax ||
-                    current is LocalFunctionStatementSyntax ||
                     current is BaseTypeDeclarationSyntax ||
                     current is CompilationUnitSyntax)
                 {

@@ -4,6 +4,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Diagnostics;
 using Microsoft.CodeAnalysis.Text;
 using Xunit;
@@ -49,6 +50,7 @@ class D
     void Names() { var a = new NDArray(); }
     void Plain() { int i = 0; }
     void Imported() { var z = zeros(2); }
+    void Outer() { var a = new NDArray(); object Captures() => a; }
 }", Sources.NumSharp);
             var names = CompilationFacts.Get(compilation).Names;
             var type = compilation.GetTypeByMetadataName("D");
@@ -57,6 +59,9 @@ class D
             Assert.True(Involves("Names"));
             Assert.False(Involves("Plain"));
             Assert.True(Involves("Imported"));
+            var tree = compilation.SyntaxTrees.Single();
+            var local = tree.GetRoot().DescendantNodes().OfType<LocalFunctionStatementSyntax>().Single();
+            Assert.True(names.BodyMayInvolveNumSharp((IMethodSymbol)compilation.GetSemanticModel(tree).GetDeclaredSymbol(local)));
         }
 
         [Fact]
