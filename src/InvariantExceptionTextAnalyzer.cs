@@ -4,9 +4,7 @@ namespace NumSharp.Build.Analyzer
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Collections.Immutable;
-    using System.Globalization;
     using System.Runtime.CompilerServices;
-    using System.Text;
     using Microsoft.CodeAnalysis;
     using Microsoft.CodeAnalysis.Diagnostics;
     using Microsoft.CodeAnalysis.Operations;
@@ -45,7 +43,6 @@ namespace NumSharp.Build.Analyzer
             "(2) ToString, Convert.ToString, string.Format or StringBuilder.AppendFormat: pass CultureInfo.InvariantCulture; " +
             "(3) a + operand, string.Join, StringBuilder.Append or an ArgumentOutOfRangeException actualValue of a number: format the number with ToString(CultureInfo.InvariantCulture). " +
             "Never change CultureInfo.CurrentCulture to fix it.";
-        private const string Why = "so the text changes with the culture (de-DE '1,5', sv-SE U+2212 and ar-SA U+061C minus signs, en-US '∞') while NumPy's texts never do. ";
         private const string Description = "NumSharp's own build rule, off by default (NumSharp.Core turns it on as an error in its .editorconfig): " +
             "every exception text is culture-independent, as NumPy's are. " +
             "Checked: the string arguments of an exception's constructor (new, or a : base(...) call), the locals they read (their assignments and StringBuilder appends in the same body), and the returned text of any method, local function or property getter of the compilation that such an argument calls, or whose type's ToString override it formats, transitively. " +
