@@ -586,7 +586,6 @@ namespace NumSharp.Build.Analyzer
                     // first argument is the value.
                     case IInterpolatedStringAppendOperation append when append.Kind == OperationKind.InterpolatedStringAppendFormatted &&
                         append.AppendCall is IInvocationOperation call && call.Arguments.Length > 0:
-                        // Handler appends are lowered calls: AppendFormatted(value, …)
                         return StripImplicit(call.Arguments[0].Value);
                 }
                 return null;
@@ -714,8 +713,8 @@ namespace NumSharp.Build.Analyzer
                 // array's element type, or the value's own type.
                 var method = invocation.TargetMethod;
                 ITypeSymbol elementType = null;
-                // For Join<T>, the type argument is the element type. For example, Join<double>(",
-                // ", xs) is reported over double.
+                // For Join<T>, the type argument is the element type. For example,
+                // Join<double>(", ", xs) is reported over double.
                 if (method.IsGenericMethod && method.TypeArguments.Length == 1)
                 {
                     elementType = method.TypeArguments[0];
@@ -731,10 +730,10 @@ namespace NumSharp.Build.Analyzer
                             candidate = conversion.Operand;
                         // A non-array value, such as each object argument of string.Concat(object,
                         // object), decides by its own type.
-                        var elementType1 = (candidate.Type as IArrayTypeSymbol)?.ElementType ?? value.Type;
-                        if (IsCultureSensitive(elementType1))
+                        var candidateElementType = (candidate.Type as IArrayTypeSymbol)?.ElementType ?? value.Type;
+                        if (IsCultureSensitive(candidateElementType))
                         {
-                            elementType = elementType1;
+                            elementType = candidateElementType;
                             break;
                         }
                     }

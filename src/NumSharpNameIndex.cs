@@ -490,9 +490,9 @@ namespace NumSharp.Build.Analyzer
                     continue;
 
                 if (ScopeAttributeNames.Contains(targetName))
-                    scopeNames.Add(u.Alias!.Name.Identifier.ValueText);
+                    scopeNames.Add(u.Alias.Name.Identifier.ValueText);
                 else if (ExitAttributeNames.Contains(targetName))
-                    exitNames.Add(u.Alias!.Name.Identifier.ValueText);
+                    exitNames.Add(u.Alias.Name.Identifier.ValueText);
             }
         }
 
